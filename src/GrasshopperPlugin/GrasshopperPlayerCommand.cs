@@ -2,7 +2,6 @@ using Rhino;
 using Rhino.Commands;
 using Grasshopper;
 using Grasshopper.GUI;
-using Grasshopper.GUI.Base;
 using Grasshopper.Kernel;
 using GH_IO.Serialization;
 using Grasshopper.Plugin;

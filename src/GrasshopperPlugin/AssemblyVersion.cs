@@ -1,0 +1,1 @@
+[assembly: System.Reflection.AssemblyVersion(RhinoBuildConstants.VERSION_STRING)]
