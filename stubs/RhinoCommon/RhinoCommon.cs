@@ -37,11 +37,7 @@ namespace Rhino
     }
   }
 
-  public class DocumentEventArgs : EventArgs
-  {
-    public DocumentEventArgs(RhinoDoc document) { Document = document; }
-    public RhinoDoc Document { get; }
-  }
+  public class DocumentEventArgs : EventArgs { }
 
   public class RhinoDoc
   {
@@ -49,7 +45,7 @@ namespace Rhino
     public ObjectTable Objects { get; } = new ObjectTable();
     public static event EventHandler<DocumentEventArgs> ActiveDocumentChanged;
 
-    internal void RaiseActiveDocumentChanged() => ActiveDocumentChanged?.Invoke(this, new DocumentEventArgs(this));
+    internal void RaiseActiveDocumentChanged() => ActiveDocumentChanged?.Invoke(this, new DocumentEventArgs());
   }
 
   public class PersistentSettings
@@ -116,13 +112,12 @@ namespace Rhino.Commands
   public enum RunMode { Interactive, Scripted }
 
   [Flags]
-  public enum Style { None = 0, Hidden = 1, ScriptRunner = 2, NotUndoable = 4 }
+  public enum Style { Hidden = 1, ScriptRunner = 2, NotUndoable = 4 }
 
   [AttributeUsage(AttributeTargets.Class)]
   public sealed class CommandStyleAttribute : Attribute
   {
-    public CommandStyleAttribute(Style styles) { Styles = styles; }
-    public Style Styles { get; }
+    public CommandStyleAttribute(Style styles) { }
   }
 
   public abstract class Command
