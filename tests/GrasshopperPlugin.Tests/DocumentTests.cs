@@ -98,7 +98,7 @@ namespace GrasshopperPlugin.Tests
         var pt = (IGH_Component)Instances.ActiveCanvas.Document.Objects.Last();
         Assert.Equal(0, pt.Params.Output[0].VolatileData.PathCount);
         Assert.True(GH_Document.EnableSolutions);
-      }), "Open", Example, "Import", Example);
+      }), "Open", Example, "Import", path);
       Assert.Contains("GrasshopperOpen result: Success", output);
       Assert.Contains("GrasshopperOpen result: Cancel", output);
       Assert.Equal(2, output.Split(new[] { Environment.NewLine + "Open result: Success" }, StringSplitOptions.None).Length - 1);
