@@ -177,7 +177,6 @@ namespace Grasshopper.Kernel.Types
     public virtual object ScriptVariable() => Value;
     public abstract bool Write(GH_IWriter writer);
     public abstract bool Read(GH_IReader reader);
-    public override string ToString() => Convert.ToString(Value, CultureInfo.InvariantCulture);
   }
 
   public class GH_Number : GH_Goo<double>
