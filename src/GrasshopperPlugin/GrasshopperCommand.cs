@@ -435,9 +435,10 @@ namespace GrasshopperPlugin
         var dependencies = new HashSet<string>();
         foreach (var ghObject in ghDoc.Objects) {
           var componentID = ghObject.ComponentGuid;
-          // The result of the lookup is used without a null check.
+          // An object whose component has no registered assembly, such as a placeholder for a
+          // missing plug-in, has no library to list.
           var assembly = Grasshopper.Instances.ComponentServer.FindAssemblyByObject(componentID);
-          if (assembly.IsCoreLibrary)
+          if (assembly == null || assembly.IsCoreLibrary)
             continue;
           var assemblyName = assembly.Name;
           var assemblyAuthor = assembly.AuthorName;

@@ -77,9 +77,21 @@ namespace GrasshopperPlugin
         else
         {
           var io = new GH_DocumentIO();
-          // The editor has been faded and locked by this point, and this early return skips
-          // putting it back.
-          if (!io.Open(path)) { return Result.Failure; }
+          // The editor has been faded and locked by this point, so a failed open puts it back
+          // before returning.
+          if (!io.Open(path))
+          {
+            if (lock_controls)
+            {
+              Instances.DocumentEditor.EnableUI();
+            }
+            if (visible_doceditor)
+            {
+              Instances.DocumentEditor.FadeIn();
+              doc.Views.Redraw();
+            }
+            return Result.Failure;
+          }
 
           target = io.Document;
           Instances.DocumentServer.AddDocument(target);

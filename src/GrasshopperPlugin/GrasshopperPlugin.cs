@@ -29,7 +29,7 @@ namespace GrasshopperPlugin
     {
       try
       {
-        // All three resolvers stay hooked until one succeeds; each is asked about every unresolved
+        // Each resolver stays hooked until it succeeds; each is asked about every unresolved
         // assembly and answers only for its own name prefix.
         AppDomain.CurrentDomain.AssemblyResolve += ResolveGH_IO;
         AppDomain.CurrentDomain.AssemblyResolve += ResolveGH_Util;
@@ -48,11 +48,9 @@ namespace GrasshopperPlugin
     /// </summary>
     private Assembly ResolveGrasshopper(object sender, ResolveEventArgs args)
     {
-      // On success this unhooks ResolveGH_Util rather than itself, so ResolveGrasshopper stays
-      // registered.
       var asm = ResolveGeneric(sender, args, @"Grasshopper");
       if (asm != null)
-        AppDomain.CurrentDomain.AssemblyResolve -= ResolveGH_Util;
+        AppDomain.CurrentDomain.AssemblyResolve -= ResolveGrasshopper;
       return asm;
     }
 
@@ -63,10 +61,8 @@ namespace GrasshopperPlugin
     private Assembly ResolveGH_IO(object sender, ResolveEventArgs args)
     {
       var asm = ResolveGeneric(sender, args, @"GH_IO");
-      // As in ResolveGrasshopper, success unhooks ResolveGH_Util, and this handler stays
-      // registered.
       if (asm != null)
-        AppDomain.CurrentDomain.AssemblyResolve -= ResolveGH_Util;
+        AppDomain.CurrentDomain.AssemblyResolve -= ResolveGH_IO;
       return asm;
     }
 

@@ -44,7 +44,14 @@ namespace GrasshopperPlugin.Tests
       Environment.CurrentDirectory = Path.GetDirectoryName(Example);
       try
       {
-        var output = Run("-GrasshopperPlayer", Example, "-GrasshopperPlayer", "points.ghx", "-GrasshopperPlayer", "", "-GrasshopperPlayer", "nothing.gh");
+        var corrupt = Path.Combine(Folder, "corrupt.gh");
+        File.WriteAllText(corrupt, "not a definition");
+        var output = Run("-GrasshopperPlayer", Example, "-GrasshopperPlayer", "points.ghx", "-GrasshopperPlayer", "", "-GrasshopperPlayer", "nothing.gh",
+          "-GrasshopperPlayer", corrupt, (Action)(() =>
+          {
+            Assert.False(Instances.DocumentEditor.Faded);
+            Assert.True(Instances.DocumentEditor.UIEnabled);
+          }));
         Assert.Equal(9, Host.Doc.Objects.Count);
         Assert.Contains("Failed to found: \"nothing.gh\"", output);
         Assert.Contains("GrasshopperPlayer result: Failure", output);
@@ -108,7 +115,8 @@ namespace GrasshopperPlugin.Tests
     [Fact]
     public void BakeAndPluginListWorkOnTheActiveDocument()
     {
-      var output = Run("GrasshopperBake", "-GrasshopperPluginList", "GrasshopperOpen", Example, "GrasshopperBake", "-GrasshopperPluginList", "GrasshopperPluginList");
+      var output = Run("GrasshopperBake", "-GrasshopperPluginList", "GrasshopperOpen", Example, "GrasshopperBake", "-GrasshopperPluginList", "GrasshopperPluginList",
+        (Action)(() => Instances.ActiveCanvas.Document.AddObject(new UnregisteredParam(), false)), "-GrasshopperPluginList");
       Assert.Contains("GrasshopperBake result: Failure", output);
       Assert.Contains("can only be used if there's a Grasshopper document loaded.", output);
       Assert.Contains("GrasshopperPluginList result: Nothing", output);
@@ -116,6 +124,13 @@ namespace GrasshopperPlugin.Tests
       Assert.Contains("GrasshopperBake result: Success", output);
       Assert.Contains("contains 4 objects, and does not depend on any plug-ins.", output);
       Assert.Contains("[Grasshopper Plug-in List]", output);
+      Assert.Contains("contains 5 objects, and does not depend on any plug-ins.", output);
+    }
+
+    /// <summary>An object whose component no loaded library registers, as from a missing plug-in.</summary>
+    class UnregisteredParam : Param_GenericObject
+    {
+      public override Guid ComponentGuid => new Guid("0B6C1A3E-55D2-4F7A-8E19-3C4D2B1A0F99");
     }
 
     static Dictionary<string, object[]> Tree(params object[] items) => new Dictionary<string, object[]> { { "{0}", items } };
