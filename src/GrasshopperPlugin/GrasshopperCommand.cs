@@ -10,9 +10,7 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Rhino.Input;
 using Rhino.UI;
-using UUID = Rhino.Runtime.InteropWrappers.StringWrapper;
 using GH_DocumentIO = Grasshopper.Kernel.GH_DocumentIO;
-using ghIO = Grasshopper.Kernel.GH_DocumentIO;
 
 namespace GrasshopperPlugin
 {
