@@ -285,15 +285,15 @@ namespace GrasshopperPlugin
       {
         // A missing block still takes its slot, with the name "?" and an empty tree, so indices
         // stay aligned with Count.
-        var ghist = io.FindChunk("Block", i);
-        if (ghist == null)
+        var block = io.FindChunk("Block", i);
+        if (block == null)
         {
           names[i] = "?";
           trees[i] = new GH_Structure<IGH_Goo>();
           continue;
         }
-        names[i] = ghist.GetString("Name");
-        var datachunk = ghist.FindChunk("Data");
+        names[i] = block.GetString("Name");
+        var datachunk = block.FindChunk("Data");
         if (datachunk == null)
         {
           trees[i] = new GH_Structure<IGH_Goo>();
@@ -363,12 +363,12 @@ namespace GrasshopperPlugin
         // Null and path-less trees are written as a named block marked Empty, with no Data chunk.
         bool empty = tree == null || tree.PathCount == 0;
 
-        var ghist = output.CreateChunk("Block", i);
-        ghist.SetString("Name", names[i]);
-        ghist.SetBoolean("Empty", empty);
+        var block = output.CreateChunk("Block", i);
+        block.SetString("Name", names[i]);
+        block.SetBoolean("Empty", empty);
         if (!empty)
         {
-          if (!tree.Write(ghist.CreateChunk("Data")))
+          if (!tree.Write(block.CreateChunk("Data")))
           {
             failure += $"The tree named '{names[i]}' could not be written." + Environment.NewLine;
             continue;
